@@ -1,0 +1,3 @@
+namespace Daten {
+    public enum MessageTypeEnum { Ok, Hint, Error }
+}

@@ -1,0 +1,3 @@
+namespace Fenvito.Security.Basis {
+    public enum LizenzTyp { ZetaMandantClient }
+}
