@@ -565,7 +565,7 @@ namespace Logik.Mgmt {
             }
 
             if (!ZeitClient.Do_CancelTokenScan(out var result)) {
-                throw new Exception(Sprachtools.Translate("Beim Abbruch der Token-Registrierung ist ein Fehler aufgetreten: {0}", result));
+                throw new Exception(Sprachtools.Translate("Beim Abbruch der Token-Registrierung ist ein Fehler aufgetreten: {0}", result.ToLongString()));
             }
         }
 
