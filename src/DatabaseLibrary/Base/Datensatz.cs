@@ -8,8 +8,10 @@ namespace DatabaseLibrary.Base {
     /// Daten neben dem Programm
     /// </summary>
     public abstract class Datensatz {
+        [XmlIgnore]
         public bool Modified { get; private set; }
 
+        [XmlIgnore]
         public bool Editiermodus { get; private set; }
 
         public void SetModified() {
