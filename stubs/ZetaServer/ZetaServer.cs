@@ -136,9 +136,10 @@ namespace Stubs {
         object[] Ausführen(object[] a, ref Guid? mandant) {
             var ok = NamedPipe_KVP.Status.OK;
             var nichtGefunden = NamedPipe_KVP.Status.DatasetNotFound;
+            // The session's mandant, copied since the lambdas below can't read a ref parameter
             var sitzungsMandant = mandant;
             var aktuellerMandant = mandanten.FirstOrDefault(m => m.Guid == sitzungsMandant);
-            // A reporter of the session's sitzungsMandant, by the Guid at the given index of the request
+            // A reporter of the session's mandant, by the Guid at the given index of the request
             Func<int, Person> person = i => personen.FirstOrDefault(p => p.Guid == (Guid)a[i] && p.MandantGuid == sitzungsMandant);
             var erfassungLäuft = erfassungQrData != null && DateTime.Now < erfassungEnde;
 
