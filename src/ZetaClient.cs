@@ -309,7 +309,7 @@ namespace Logik.Mgmt {
             KVP result = ZeitClient.Do_GetCurrentMandantRecordEx(out var data, eTriState.Null, eTriState.Null);
             // A missing dataset also clears the local mandant GUID, but it is only marked modified
             // and not saved here.
-            if (result == NamedPipe_KVP.Status.DatasetNotFound || data == null) {
+            if (result == NamedPipe_KVP.Status.DatasetNotFound || (result == NamedPipe_KVP.Status.OK && data == null)) {
                 Disconnect();
 
                 personalEinrichtung.SetModified();
@@ -443,7 +443,7 @@ namespace Logik.Mgmt {
             if (result == NamedPipe_KVP.Status.BrokenPipe || result == NamedPipe_KVP.Status.PipeErrorDisconnectionForced) {
                 ZeitClient = null;
             }
-            else if (result == NamedPipe_KVP.Status.DatasetNotFound || data == null) {
+            else if (result == NamedPipe_KVP.Status.DatasetNotFound || (result == NamedPipe_KVP.Status.OK && data == null)) {
                 // An unknown reporter is unlinked locally. It is saved only if the record is not
                 // already in edit mode, and otherwise left for the caller to save.
                 PersonalBase.SetModified();
