@@ -203,8 +203,8 @@ namespace Logik.Mgmt {
                     ZeitRecordTyp = ZeitRecordTyp
                 };
 
-                if (!ZeitClient.Do_Send_ChangeEvent(protocol_EVT1, out var kVP)) {
-                    throw new Exception(Sprachtools.Translate("Bei der Event-Übermittlung ist ein Fehler aufgetreten: {0}", kVP.ToLongString()));
+                if (!ZeitClient.Do_Send_ChangeEvent(protocol_EVT1, out var status)) {
+                    throw new Exception(Sprachtools.Translate("Bei der Event-Übermittlung ist ein Fehler aufgetreten: {0}", status.ToLongString()));
                 }
             }, 60);
         }
@@ -658,8 +658,8 @@ namespace Logik.Mgmt {
                 Position = Position,
             };
             // Passed by ref so that the server can fill in the EventGuid that is returned below.
-            if (!ZeitClient.Do_AddEvent(ref protocol_EVT, out var kVP)) {
-                throw new Exception(Sprachtools.Translate("Beim Hinzufügen des Zeta-Events ist ein Fehler aufgetreten: {0}", kVP.ToLongString()));
+            if (!ZeitClient.Do_AddEvent(ref protocol_EVT, out var status)) {
+                throw new Exception(Sprachtools.Translate("Beim Hinzufügen des Zeta-Events ist ein Fehler aufgetreten: {0}", status.ToLongString()));
             }
 
             // Reloads the events unconditionally, so the cached list and its timestamp reflect the
@@ -677,14 +677,14 @@ namespace Logik.Mgmt {
                 Position = Position,
             };
 
-            if (ZeitClient.Do_ChangeEvent(protocol_EVT, out var kVP)) {
+            if (ZeitClient.Do_ChangeEvent(protocol_EVT, out var status)) {
                 LoadEvents();
             }
-            else if (kVP == NamedPipe_KVP.Status.ProtectedDataset) {
+            else if (status == NamedPipe_KVP.Status.ProtectedDataset) {
                 throw new Exception(Sprachtools.Translate("Das Event ist geschützt, da es von einem anderen Mandanten erstellt wurde und nur von diesem bearbeitet werden kann."));
             }
             else {
-                throw new Exception(Sprachtools.Translate("Bei der Änderung des Zeta-Events ist ein Fehler aufgetreten: {0}", kVP.ToLongString()));
+                throw new Exception(Sprachtools.Translate("Bei der Änderung des Zeta-Events ist ein Fehler aufgetreten: {0}", status.ToLongString()));
             }
         }
 
@@ -694,14 +694,14 @@ namespace Logik.Mgmt {
             var protocol_EVT = new Protocol_EVT1() {
                 EventGuid = EventGuid
             };
-            if (ZeitClient.Do_RemoveEvent(protocol_EVT, out var kVP)) {
+            if (ZeitClient.Do_RemoveEvent(protocol_EVT, out var status)) {
                 LoadEvents();
             }
-            else if (kVP == NamedPipe_KVP.Status.ProtectedDataset) {
+            else if (status == NamedPipe_KVP.Status.ProtectedDataset) {
                 throw new Exception(Sprachtools.Translate("Das Event ist geschützt, da es von einem anderen Mandanten erstellt wurde und nur von diesem bearbeitet werden kann."));
             }
             else {
-                throw new Exception(Sprachtools.Translate("Beim Entfernen des Zeta-Events ist ein Fehler aufgetreten: {0}", kVP.ToLongString()));
+                throw new Exception(Sprachtools.Translate("Beim Entfernen des Zeta-Events ist ein Fehler aufgetreten: {0}", status.ToLongString()));
             }
         }
     }
