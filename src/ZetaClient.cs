@@ -133,14 +133,10 @@ namespace Logik.Mgmt {
                             throw new FenvitoRecordNotFoundException(Sprachtools.Translate("Der Mandant ist im Zeta nicht mehr registriert und wird daher getrennt."));
                         }
                         else if (result == NamedPipe_KVP.Status.MandantIsDisabled) {
-                            var a1 = Sprachtools.Translate("Der Mandant wurde im Zeta deaktiviert.");
-                            var a2 = Sprachtools.Translate("Wenden Sie sich bitte an Ihren Administrator.");
-                            throw new Exception($"{a1}\r\n{a2}");
+                            throw new Exception(Sprachtools.Translate("Der Mandant wurde im Zeta deaktiviert.") + "\r\n" + Sprachtools.Translate("Wenden Sie sich bitte an Ihren Administrator."));
                         }
                         else if (result == NamedPipe_KVP.Status.MandantIsLocked) {
-                            var a1 = Sprachtools.Translate("Der Mandant wurde im Zeta gesperrt.");
-                            var a2 = Sprachtools.Translate("Wenden Sie sich bitte an Ihren Administrator.");
-                            throw new Exception($"{a1}\r\n{a2}");
+                            throw new Exception(Sprachtools.Translate("Der Mandant wurde im Zeta gesperrt.") + "\r\n" + Sprachtools.Translate("Wenden Sie sich bitte an Ihren Administrator."));
                         }
                         else {
                             throw new Exception(Sprachtools.Translate("Bei der Auswahl des Zeta-Mandanten ist ein Fehler aufgetreten: {0}", result.ToLongString()));
